@@ -9,6 +9,7 @@ internal sealed class ClientConfig
     public bool AcceptedPrivacy { get; set; }
     public string DeviceId { get; set; } = "";
     public string TokenProtected { get; set; } = "";
+    public string ManifestUrl { get; set; } = ClientInfo.ManifestUrl;
 
     /// <summary>
     /// The token is passed in because only its protected form is stored here.

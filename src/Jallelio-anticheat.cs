@@ -1,5 +1,102 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+
+const int PairingPollSeconds = 3;
+const int HeartbeatSeconds = 30;
+
+var options = RuntimeOptions.Parse(args);
+var config = ClientConfig.Load();
+using var http = new HttpClient();
+var portal = new PortalClient(http, config);
+try
+{
+    // A manifest that can't be fetched is only reported.
+    UpdateManifest? manifest = null;
+    try
+    {
+        manifest = await portal.GetManifestAsync();
+    }
+    catch (Exception ex)
+    {
+        Console.WriteLine($"Provera nove verzije nije uspela: {ex.Message}");
+    }
+
+    if (manifest is not null && Version.TryParse(manifest.Version, out var latest) && latest > Version.Parse(ClientInfo.Version))
+    {
+        Console.WriteLine($"Dostupna je nova verzija {manifest.Version}.");
+        manifest.Notes?.ForEach(note => Console.WriteLine($"  - {note}"));
+        if (manifest.ForceUpdate)
+        {
+            var installer = await portal.DownloadInstallerAsync(manifest);
+            Console.WriteLine("Pokrećem instalaciju nove verzije.");
+            Process.Start(new ProcessStartInfo(installer) { UseShellExecute = true });
+            return 0;
+        }
+
+        Console.WriteLine($"Preuzmite je sa {manifest.InstallerUrl}");
+    }
+
+    var token = SecretStore.Unprotect(config.TokenProtected);
+    if (options.SetupRequested || !config.IsReady(token))
+    {
+        if (!config.AcceptedPrivacy)
+        {
+            Console.WriteLine("Klijent portalu šalje nazive pokrenutih procesa, vaš Steam ID i ID ovog uređaja.");
+            Console.Write("Prihvatate li uslove privatnosti? (da/ne): ");
+            if (!string.Equals(Console.ReadLine()?.Trim(), "da", StringComparison.OrdinalIgnoreCase))
+            {
+                Console.WriteLine("Bez pristanka klijent ne radi.");
+                return 1;
+            }
+
+            config.AcceptedPrivacy = true;
+        }
+
+        if (string.IsNullOrWhiteSpace(config.DeviceId)) config.DeviceId = Guid.NewGuid().ToString("N");
+        var pairing = await portal.BeginPairingAsync();
+        Console.WriteLine($"Otvorite {pairing.LinkUrl} i potvrdite kod {pairing.Code}.");
+        PairingPollResult poll;
+        do
+        {
+            await Task.Delay(TimeSpan.FromSeconds(PairingPollSeconds));
+            poll = await portal.PollPairingAsync(pairing);
+        }
+        while (poll.Status == "pending");
+
+        if (poll.Status != "approved")
+        {
+            Console.WriteLine($"Povezivanje nije uspelo: {poll.Status}");
+            return 1;
+        }
+
+        config.Selector = poll.Selector;
+        config.SteamId = poll.SteamId;
+        if (!string.IsNullOrWhiteSpace(poll.Endpoint)) config.Endpoint = poll.Endpoint;
+        token = poll.Token;
+        config.TokenProtected = SecretStore.Protect(token);
+        config.Save();
+    }
+
+    var session = await portal.StartSessionAsync(token, options);
+    Console.WriteLine($"Sesija je pokrenuta: {session.Username} ({session.SteamId}). Ctrl+C zaustavlja klijent.");
+    while (true)
+    {
+        var scan = ProcessScanner.Scan(session.Rules);
+        var heartbeat = await portal.HeartbeatAsync(session.SessionToken, scan);
+        Console.WriteLine($"[{DateTime.Now:HH:mm:ss}] Igra: {(scan.GameRunning ? scan.GameProcess : "nije pokrenuta")}, rizik: {heartbeat.RiskLevel}");
+        scan.Findings.ForEach(finding => Console.WriteLine($"  {finding.Message} {finding.Process}"));
+        if (heartbeat.ScreenshotSaved) Console.WriteLine("  Portal je sačuvao snimak ekrana.");
+
+        await Task.Delay(TimeSpan.FromSeconds(HeartbeatSeconds));
+    }
+}
+catch (Exception ex)
+{
+    // A portal error, a failed download or a refused installer ends the client.
+    Console.WriteLine($"Greška: {ex.Message}");
+    return 1;
+}
 
 internal sealed record StartSessionResult(string SessionToken, string Username, string SteamId, ClientRules Rules);
 
@@ -10,6 +107,12 @@ internal sealed record PairingBeginResult(string Code, string ClientSecret, stri
 internal sealed record PairingPollResult(string Status, string Username, string SteamId, string Selector, string Token, string Endpoint);
 
 internal sealed record UpdateManifest(string Version, string InstallerUrl, string InstallerSha256, bool ForceUpdate, List<string> Notes);
+
+internal sealed record ClientRules(List<string> GameProcesses, List<string> ForbiddenProcesses);
+
+internal sealed record ScanResult(bool GameRunning, string GameProcess, int ProcessCount, List<ScanFinding> Findings);
+
+internal sealed record ScanFinding(string Type, string Severity, string Process, string Message);
 
 internal sealed record RuntimeOptions(bool SetupRequested, int ServerId, int MatchId)
 {
