@@ -10,7 +10,7 @@ var devices = new ConcurrentDictionary<string, Device>();
 var sessions = new ConcurrentDictionary<string, Account>();
 
 JsonNode Settings() => JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "portal.json")))!;
-string Random() => RandomNumberGenerator.GetHexString(32, lowercase: true);
+string Secret() => RandomNumberGenerator.GetHexString(32, lowercase: true);
 string Installer() => Path.Combine(folder, Settings()["installer"]!.ToString());
 string Self(HttpRequest request) => $"{request.Scheme}://{request.Host}";
 IResult Error(string message, int status = 400) => Results.Json(new { error = message }, statusCode: status);
@@ -22,12 +22,12 @@ app.MapPost("/api/anticheat.php", (JsonObject body, HttpRequest request) =>
     {
         case "pairing_begin":
             var code = RandomNumberGenerator.GetHexString(6);
-            pairings[code] = new Pairing(Random(), null);
+            pairings[code] = new Pairing(Secret(), null);
             return Results.Json(new { code, client_secret = pairings[code].ClientSecret, link_url = $"{Self(request)}/link?code={code}" });
         case "pairing_poll":
             if (!pairings.TryGetValue(Field("code"), out var pairing) || pairing.ClientSecret != Field("client_secret")) return Error("Nepoznat kod ili pogrešna tajna.");
             if (pairing.Account is not { } account) return Results.Json(new { status = "pending" });
-            var (selector, token) = (Random(), Random());
+            var (selector, token) = (Secret(), Secret());
             devices[selector] = new Device(token, account);
             return Results.Json(new
             {
@@ -36,7 +36,7 @@ app.MapPost("/api/anticheat.php", (JsonObject body, HttpRequest request) =>
             });
         case "start_session":
             if (!devices.TryGetValue(Field("selector"), out var known) || known.Token != Field("token")) return Error("Uređaj nije povezan ili je token neispravan.", 401);
-            var sessionToken = Random();
+            var sessionToken = Secret();
             sessions[sessionToken] = known.Account;
             return Results.Json(new { session_token = sessionToken, username = known.Account.Username, steam_id = known.Account.SteamId, rules = Settings()["rules"] });
         case "heartbeat":
