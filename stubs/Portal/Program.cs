@@ -11,7 +11,7 @@ var sessions = new ConcurrentDictionary<string, Account>();
 
 JsonNode Settings() => JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "portal.json")))!;
 string Secret() => RandomNumberGenerator.GetHexString(32, lowercase: true);
-string Installer() => Path.Combine(folder, Settings()["installer"]!.ToString());
+string Installer(JsonNode settings) => Path.Combine(folder, settings["installer"]!.ToString());
 string Self(HttpRequest request) => $"{request.Scheme}://{request.Host}";
 IResult Error(string message, int status = 400) => Results.Json(new { error = message }, statusCode: status);
 
@@ -63,12 +63,12 @@ app.MapGet("/api/anticheat-version.php", (HttpRequest request) =>
     return Results.Json(new
     {
         version = settings["version"], force_update = settings["force_update"], notes = settings["notes"],
-        installer_url = $"{Self(request)}/installer/{Path.GetFileName(Installer())}",
-        installer_sha256 = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(Installer()))),
+        installer_url = $"{Self(request)}/installer/{Path.GetFileName(Installer(settings))}",
+        installer_sha256 = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(Installer(settings)))),
     });
 });
 
-app.MapGet("/installer/{name}", () => Results.File(Installer()));
+app.MapGet("/installer/{name}", () => Results.File(Installer(Settings())));
 
 app.Run();
 
