@@ -25,7 +25,7 @@ internal static class ProcessScanner
         }
 
         // Empty string when no game rule matches any running name.
-        var game = names.FirstOrDefault(name => rules.GameProcesses.Any(game => MatchesProcessName(name, game))) ?? "";
+        var game = names.FirstOrDefault(name => rules.GameProcesses.Any(rule => MatchesProcessName(name, rule))) ?? "";
         foreach (var forbidden in rules.ForbiddenProcesses)
         {
             // Each forbidden rule adds at most one finding, however many processes match it.
