@@ -51,7 +51,7 @@ internal sealed class ClientConfig
         File.WriteAllText(path, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
     }
 
-    private static string ConfigPath() => System.IO.Path.Combine(
-        System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JalleLio"),
+    private static string ConfigPath() => Path.Combine(
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JalleLio"),
         "anticheat.json");
 }
